@@ -326,9 +326,9 @@ namespace WpfAppCSharp
                     {
                         currentFrameNumber = frame;
                     }
-                    // Shows the frame without a total when the total is unknown or already
-                    // reached, so the bars never get a ratio above 100.
-                    if ((TotalFc == int.MaxValue && currentFrameNumber != int.MaxValue) || currentFrameNumber >= TotalFc)
+                    // Once a frame has been read, shows it without a total when the total is
+                    // unknown or already reached, so the bars never get a ratio above 100.
+                    if (currentFrameNumber != int.MaxValue && (TotalFc == int.MaxValue || currentFrameNumber >= TotalFc))
                     {
                         ConvertText.Text = "Video " + currentVideoNumber + " / " + videoFileList.Count + "; Processing frame " + currentFrameNumber;
                     }
@@ -397,7 +397,7 @@ namespace WpfAppCSharp
             {
                 // Matches from "frame=" to the last " fps" on a progress line. For "frame= 1234
                 // fps=30" the match is "frame= 1234 fps", index1 = 5 and index2 = 12, so the
-                // substring is "1234 ", which TryParse accepts with its trailing space.
+                // substring is " 1234 ", which TryParse accepts with its padding spaces.
                 Match m = Regex.Match(frameData, @"frame=.* fps");
                 if (m != null)
                 {
@@ -407,9 +407,9 @@ namespace WpfAppCSharp
                         int index2 = m.Value.IndexOf("fps");
                         if (index1 * index2 != -1)
                         {
-                            // Starts two characters past "=", so exactly one character after "="
-                            // is skipped.
-                            string str = m.Value.Substring(index1 + 2, index2 - index1 - 2);
+                            // Starts right after "=", since ffmpeg pads the number with spaces
+                            // only below five digits, as in "frame=12000 fps".
+                            string str = m.Value.Substring(index1 + 1, index2 - index1 - 1);
                             int value = 0;
                             if (int.TryParse(str, out value))
                             {
