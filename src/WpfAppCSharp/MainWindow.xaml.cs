@@ -122,10 +122,15 @@ namespace WpfAppCSharp
             // one at a time, and each count and convert thread is joined before moving on.
             ThreadStart childref = new ThreadStart(delegate ()
             {
-                foreach (string file in videoFileList)
+                currentVideoNumber = 0;
+                // Walks a copy, since Open Video is enabled again after a missing file and may
+                // add to the list.
+                foreach (string file in videoFileList.ToArray())
                 {
                     // Incremented before use, so video numbers shown in progress are 1-based.
                     currentVideoNumber++;
+                    currentFrameNumber = int.MaxValue;
+                    TotalFc = int.MaxValue;
 
                     ffmpegFC = new Process();
                     ffmpeg = new Process();
@@ -202,9 +207,9 @@ namespace WpfAppCSharp
                 if (!ffmpeg.HasExited)
                 {
                     ffmpeg.Kill();
-                    ffmpeg.Dispose();
-                    ffmpeg.Close();
                 }
+                ffmpeg.Dispose();
+                ffmpeg.Close();
             }
             catch (Exception except)
             {
@@ -215,9 +220,9 @@ namespace WpfAppCSharp
                 if (!ffmpegFC.HasExited)
                 {
                     ffmpegFC.Kill();
-                    ffmpegFC.Dispose();
-                    ffmpegFC.Close();
                 }
+                ffmpegFC.Dispose();
+                ffmpegFC.Close();
             }
             catch (Exception )
             {
@@ -237,6 +242,11 @@ namespace WpfAppCSharp
         }
         private void DataWindow_Closing(object sender, CancelEventArgs e)
         {
+            // Stops the batch first, so it starts no ffmpeg for the next file.
+            if (ffmpegBatchRequest != null && ffmpegBatchRequest.IsAlive)
+            {
+                ffmpegBatchRequest.Abort();
+            }
             Dispose();
         }
         private void ConvertVideo()
