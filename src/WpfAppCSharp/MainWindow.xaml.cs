@@ -58,14 +58,13 @@ namespace WpfAppCSharp
             StatusBox.Text = "Add Mp4 File";
 
             OpenFileDialog iFileDialog = new OpenFileDialog();
-            string fileFilter = "All Videos Files | *.mp4";
-            iFileDialog.Filter = fileFilter;
+            iFileDialog.Filter = "All Videos Files | *.mp4";
             iFileDialog.Multiselect = true;
             iFileDialog.Title = "Vexo Video Browser";
             iFileDialog.ShowDialog();
 
             // FileName is empty when the dialog is cancelled, and then nothing changes.
-            if (!(iFileDialog.FileName == ""))
+            if (iFileDialog.FileName != "")
             { 
                 foreach (string file in iFileDialog.FileNames)
                 {
@@ -173,7 +172,7 @@ namespace WpfAppCSharp
                 this.Dispatcher.Invoke(new Action(() =>
                 {
                     AddMetadata.IsEnabled = true;
-                    AddMetadata.Content = ("Add Metadata to Converted File(s)");
+                    AddMetadata.Content = "Add Metadata to Converted File(s)";
                     AddMetadata.FontWeight.ToOpenTypeWeight();
                 }));
             });
@@ -187,10 +186,10 @@ namespace WpfAppCSharp
             Process spatialAudio = new Process();
             // A relative path, resolved against the working directory, as with ffmpeg.exe.
             spatialAudio.StartInfo.FileName = "Resources\\SpatialMediaMetadataInjector.exe";
-            AddMetadata.Content = ("Opening External Metatdata Tool");
+            AddMetadata.Content = "Opening External Metatdata Tool";
             spatialAudio.Start();
             // videoFile holds the last file of the batch.
-            AddMetadata.Content = ("Added MetaData to " + Path.GetFileNameWithoutExtension(videoFile) + "_YT.mp4");
+            AddMetadata.Content = "Added MetaData to " + Path.GetFileNameWithoutExtension(videoFile) + "_YT.mp4";
             AddMetadata.IsEnabled = false;
             Close();
         }
@@ -257,7 +256,6 @@ namespace WpfAppCSharp
                 ffmpeg.EnableRaisingEvents = true;
                 ffmpeg.OutputDataReceived += new DataReceivedEventHandler(process_ffmpegConvertData);
                 ffmpeg.ErrorDataReceived += new DataReceivedEventHandler(process_ffmpegConvertData);
-                ffmpeg.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 ffmpeg.StartInfo.CreateNoWindow = true;
                 ffmpeg.StartInfo.FileName = "Resources\\ffmpeg.exe";
                 if (!mirrorOutput)
@@ -310,7 +308,7 @@ namespace WpfAppCSharp
                 {
                     FProgBar.Value = 100;
                     // currentVideoNumber is 1-based here, so after the last file this reaches 100.
-                    VProgBar.Value = 100 * ((float)(currentVideoNumber) / (float)(videoFileList.Count));
+                    VProgBar.Value = 100 * ((float)currentVideoNumber / videoFileList.Count);
                     ConvertText.Text = "Converted " + videoFileName;
                     Convert.IsEnabled = false;
                 }));
@@ -372,8 +370,7 @@ namespace WpfAppCSharp
                 ffmpegFC.StartInfo.FileName = "Resources\\ffmpeg.exe";
                 // Copies streams to the null muxer without re-encoding, so the last "frame=" line
                 // ffmpeg prints is the file's frame count.
-                string s_complex = " -i \"" + videoFile + "\" -codec copy -f null /dev/null";
-                ffmpegFC.StartInfo.Arguments = s_complex;
+                ffmpegFC.StartInfo.Arguments = " -i \"" + videoFile + "\" -codec copy -f null /dev/null";
                 ffmpegFC.StartInfo.UseShellExecute = false;
                 ffmpegFC.StartInfo.RedirectStandardError = true;
                 ffmpegFC.StartInfo.RedirectStandardOutput = true;
